@@ -15,6 +15,12 @@ namespace SelmeTor.Protocol
         private const int WRITE_ACK_TIMEOUT_MS = 1000;
         private const int PAGE_SEND_INTERVAL_MS = 5;
 
+        /// <summary>
+        /// Where every request goes: App.config's DeviceAddress, the broadcast address by default.
+        /// </summary>
+        private static readonly IPAddress _deviceAddress =
+            IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["DeviceAddress"] ?? "255.255.255.255");
+
         public event Action<NT1Device>? DeviceFound;
         public event Action<NT1Device>? ParametersLoaded;
         public event Action<string>? LogMessage;
@@ -45,7 +51,7 @@ namespace SelmeTor.Protocol
 
             Log("Searching... (PC: " + bindIp + ")");
 
-            var target = new IPEndPoint(IPAddress.Broadcast, NT1Protocol.DEVICE_PORT);
+            var target = new IPEndPoint(_deviceAddress, NT1Protocol.DEVICE_PORT);
             byte[] disc = NT1Protocol.BuildDiscovery();
             await udp.SendAsync(disc, disc.Length, target);
 
@@ -91,7 +97,7 @@ namespace SelmeTor.Protocol
         {
             Log($"Reading parameters: {dev.MacAddress}");
 
-            var target = new IPEndPoint(IPAddress.Broadcast, NT1Protocol.DEVICE_PORT);
+            var target = new IPEndPoint(_deviceAddress, NT1Protocol.DEVICE_PORT);
             for (int page = 0; page < 6; page++)
             {
                 byte[] req = NT1Protocol.BuildReadRequest(dev.MacBytes, page);
@@ -154,7 +160,7 @@ namespace SelmeTor.Protocol
             parameters.ToPage0(page0);
 
             var udp = CreateUdp(50);
-            var target = new IPEndPoint(IPAddress.Broadcast, NT1Protocol.DEVICE_PORT);
+            var target = new IPEndPoint(_deviceAddress, NT1Protocol.DEVICE_PORT);
 
             // Empties stale datagrams so an earlier ACK cannot be mistaken for one of this write.
             DrainBuffer();
@@ -240,7 +246,7 @@ namespace SelmeTor.Protocol
         {
             Log("Sending reboot command: " + dev.MacAddress);
             var udp = CreateUdp(PAGE_READ_TIMEOUT_MS);
-            var target = new IPEndPoint(IPAddress.Broadcast, NT1Protocol.DEVICE_PORT);
+            var target = new IPEndPoint(_deviceAddress, NT1Protocol.DEVICE_PORT);
 
             byte[] req = NT1Protocol.BuildRebootRequest(dev.MacBytes);
             udp.Send(req, req.Length, target);
@@ -268,7 +274,7 @@ namespace SelmeTor.Protocol
         {
             Log("Sending factory reset command: " + dev.MacAddress);
             var udp = CreateUdp(PAGE_READ_TIMEOUT_MS);
-            var target = new IPEndPoint(IPAddress.Broadcast, NT1Protocol.DEVICE_PORT);
+            var target = new IPEndPoint(_deviceAddress, NT1Protocol.DEVICE_PORT);
 
             byte[] req = NT1Protocol.BuildRestoreRequest(dev.MacBytes);
             udp.Send(req, req.Length, target);
