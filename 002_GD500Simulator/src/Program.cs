@@ -9,7 +9,9 @@ static class Program
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.Run(new MainForm());
     }
 }

@@ -1,0 +1,4 @@
+namespace GD500Simulator;
+
+/// <summary>UI 언어.</summary>
+public enum Lang { KR, EN }
