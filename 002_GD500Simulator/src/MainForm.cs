@@ -32,6 +32,9 @@ internal class MainForm : Form
     internal readonly CommLink Link = new();
     /// <summary>보낸 패킷마다 (미리보기가 그림).</summary>
     public event Action<string>? PacketSent;
+    /// <summary>화면 크기(픽셀): 화면 설정의 적용으로 바뀜.</summary>
+    public Size ScreenSize { get; private set; } = new(128, 32);
+    public event Action? ScreenSizeChanged;
 
     private readonly Label _lblTitle = new() { AutoSize = true, Font = new Font(SystemFonts.DefaultFont.FontFamily, 12f, FontStyle.Bold), Location = new Point(10, 8) };
     private readonly LinkLabel _lnkGuide = new() { AutoSize = true, Location = new Point(600, 12) };
@@ -85,6 +88,9 @@ internal class MainForm : Form
         _btnResetPackets.Click += (s, e) => ResetPackets();
         _btnCommSetting.Click += (s, e) => new CommSettingsForm(this).Show(this);
         _btnBgUpload.Click += (s, e) => StartBeside("BMPEthernetSender.exe");
+        _btnScreenSetting.Click += (s, e) => new ScreenSettingsForm(this).Show(this);
+        _btnAdvanced.Click += (s, e) => new AdvancedForm(this).Show(this);
+        _btnPreview.Click += (s, e) => new PreviewForm(this).Show(this);
 
         // 명령 버튼 줄
         int cy = 42 + ExamplePackets.Length * 28 + 6;
@@ -168,6 +174,12 @@ internal class MainForm : Form
         list.SelectedIndex = sel;
     }
 
+    public void SetScreenSize(int width, int height)
+    {
+        ScreenSize = new Size(width, height);
+        ScreenSizeChanged?.Invoke();
+    }
+
     private void ResetPackets()
     {
         for (int i = 0; i < PacketBoxes.Count; i++) PacketBoxes[i].Text = ExamplePackets[i];
@@ -182,9 +194,15 @@ internal class MainForm : Form
     /// <summary>한 칸에 여러 #{...}# 패킷이 있으면 차례로 보냄.</summary>
     private void SendText(string text)
     {
+        PacketSent?.Invoke(text);
+        foreach (var p in SplitPackets(text)) Transmit(p);
+    }
+
+    internal static List<string> SplitPackets(string text)
+    {
         var packets = Regex.Matches(text, @"#\{.*?\}#").Cast<Match>().Select(m => m.Value).ToList();
         if (packets.Count == 0) packets.Add(text.Trim());
-        foreach (var p in packets) SendPacket(p);
+        return packets;
     }
 
     /// <summary>
@@ -193,6 +211,11 @@ internal class MainForm : Form
     public string? SendPacket(string packet)
     {
         PacketSent?.Invoke(packet);
+        return Transmit(packet);
+    }
+
+    private string? Transmit(string packet)
+    {
         if (!Link.IsOpen)
         {
             AddLog(Localizer.Translate("log.notConnected"));

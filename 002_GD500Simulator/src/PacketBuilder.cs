@@ -79,6 +79,9 @@ public static class PacketBuilder
     // --- 버전 정보 확인 ---
     public static string CheckVersion() => "#{CV}#";
 
+    // --- 공장 초기화 ---
+    public static string FactoryReset() => "#{CI}#";
+
     // --- 화면 설정 전송 ---
     // singleW/singleH, totalW/totalH: 모듈 단위 크기 (16픽셀 배수로 변환)
     // colorMode: "12BPP(4096Color)" / "6BPP(64Color)" / "3BPP(8Color)"
