@@ -28,8 +28,11 @@ public class SimulatorTests : IDisposable
         _main.Link.Connect("127.0.0.1", _controller.Listen(0));
 
         Dialogs.Field<Button>(_main, "_btnPowerOn").PerformClick();
+        _main.Brightness.Value = 5;
+        Dialogs.Field<Button>(_main, "_btnBrightness").PerformClick();
 
         Assert.Equal("on", _controller.Settings["power"]);
+        Assert.Equal("005", _controller.Settings["brightness"]);
         Assert.Contains(">> #{P0}#", LogText);
         Assert.Contains("<< #{P0}#", LogText);
     }

@@ -27,7 +27,7 @@ public static class PacketBuilder
         // Out-of-range values are clamped: 150 sends 100, -5 sends 0.
         int clamped = Math.Max(0, Math.Min(100, value));
         // D3 always gives three digits, so 5 is sent as "005".
-        return $"#{{Cb{clamped:D3}}}#";
+        return $"#{{Cb{clamped:D3}" + "}#";
     }
 
     // --- 시간 요청 ---
@@ -43,7 +43,7 @@ public static class PacketBuilder
         int dow = (int)now.DayOfWeek;
         // The payload is 2+2+2+1+2+2+2 = 13 characters, which is the minimum TryParseTimeResponse
         // accepts.
-        return $"#{{CT{now.Year % 100:D2}{now.Month:D2}{now.Day:D2}{dow}{now.Hour:D2}{now.Minute:D2}{now.Second:D2}}}#";
+        return $"#{{CT{now.Year % 100:D2}{now.Month:D2}{now.Day:D2}{dow}{now.Hour:D2}{now.Minute:D2}{now.Second:D2}" + "}#";
     }
 
     // --- 릴레이 제어 ---
