@@ -1,7 +1,7 @@
 namespace GD500Simulator;
 
 /// <summary>고급 기능 창: 시간 읽기/동기화, 릴레이, 포트별 통신 속도, 공장 초기화, 펌웨어 업그레이드.</summary>
-internal class AdvancedForm : Form
+internal class AdvancedForm : LocalizedForm
 {
     /// <summary>컨트롤러 제조사의 펌웨어 업그레이드 프로그램 (시뮬레이터 옆).</summary>
     internal const string FirmwareProgram = "GD500_FirmwareUpgrade.exe";
@@ -65,13 +65,6 @@ internal class AdvancedForm : Form
         _btnClose.Click += (s, e) => Close();
 
         ApplyTexts();
-        Localizer.LanguageChanged += ApplyTexts;
-    }
-
-    protected override void OnFormClosed(FormClosedEventArgs e)
-    {
-        Localizer.LanguageChanged -= ApplyTexts;
-        base.OnFormClosed(e);
     }
 
     /// <summary>확인/취소 질문 (버튼은 현재 언어).</summary>
@@ -105,7 +98,7 @@ internal class AdvancedForm : Form
         catch (Exception) { MessageBox.Show(Localizer.Translate("adv.cannotOpenFile"), Localizer.Translate("error"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
 
-    private void ApplyTexts()
+    protected override void ApplyTexts()
     {
         Text = Localizer.Translate("adv.title");
         ReadTime.Text = Localizer.Translate("adv.readTime");

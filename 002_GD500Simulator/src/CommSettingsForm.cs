@@ -5,7 +5,7 @@ namespace GD500Simulator;
 /// <summary>
 /// 통신 설정 창: 시리얼 / TCP Client / TCP Server 중 하나로 메인 창의 연결을 엶. 주소는 사용자가 입력.
 /// </summary>
-internal class CommSettingsForm : Form
+internal class CommSettingsForm : LocalizedForm
 {
     private readonly MainForm _main;
     private readonly GroupBox _grpSerial = new(), _grpClient = new(), _grpServer = new();
@@ -51,13 +51,6 @@ internal class CommSettingsForm : Form
 
         ApplyTexts();
         UpdateButtons();
-        Localizer.LanguageChanged += ApplyTexts;
-    }
-
-    protected override void OnFormClosed(FormClosedEventArgs e)
-    {
-        Localizer.LanguageChanged -= ApplyTexts;
-        base.OnFormClosed(e);
     }
 
     private void Group(GroupBox g, int y, (Label, Control) first, (Label, Control) second, Button open, Button close)
@@ -102,7 +95,7 @@ internal class CommSettingsForm : Form
         StartServer.Enabled = mode != CommLink.LinkMode.TcpServer; StopServer.Enabled = mode == CommLink.LinkMode.TcpServer;
     }
 
-    private void ApplyTexts()
+    protected override void ApplyTexts()
     {
         Text = Localizer.Translate("comm.title");
         _grpSerial.Text = Localizer.Translate("comm.serial");

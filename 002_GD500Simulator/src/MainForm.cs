@@ -6,7 +6,7 @@ namespace GD500Simulator;
 /// <summary>
 /// 메인 창: 패킷 행, 명령 버튼, 통신 로그. 모든 패킷은 SendPacket을 거쳐 연결(CommLink)로 나감.
 /// </summary>
-internal class MainForm : Form
+internal class MainForm : LocalizedForm
 {
     /// <summary>패킷 초기화가 되돌리는 예제 (README의 패킷 종류마다 한 줄).</summary>
     internal static readonly string[] ExamplePackets =
@@ -57,7 +57,6 @@ internal class MainForm : Form
     {
         ClientSize = new Size(810, 640);
         StartPosition = FormStartPosition.CenterScreen;
-        Font = new Font("NanumGothic", 9f);
 
         Controls.AddRange(new Control[] { _lblTitle, _lnkGuide, _btnKr, _btnEn });
         _btnKr.Click += (s, e) => Localizer.SetLanguage(Lang.KR);
@@ -123,7 +122,6 @@ internal class MainForm : Form
         Controls.Add(Log);
 
         ApplyTexts();
-        Localizer.LanguageChanged += ApplyTexts;
         AddLog(Localizer.Translate("log.startHint"));
     }
 
@@ -135,12 +133,11 @@ internal class MainForm : Form
 
     protected override void OnFormClosed(FormClosedEventArgs e)
     {
-        Localizer.LanguageChanged -= ApplyTexts;
         Link.Close();
         base.OnFormClosed(e);
     }
 
-    private void ApplyTexts()
+    protected override void ApplyTexts()
     {
         Text = Localizer.Translate("title.app");
         _lblTitle.Text = Localizer.Translate("title.app");

@@ -8,7 +8,7 @@ namespace GD500Simulator;
 /// 미리보기 창: 메인 창이 보내는 패킷을 PreviewRenderer로 그림 (스크롤, 깜빡임, 시간, 배경 포함).
 /// 편집창: 픽셀 그리기(실행 취소/재실행), 텍스트 오버레이, BMP 저장/열기.
 /// </summary>
-internal class PreviewForm : Form
+internal class PreviewForm : LocalizedForm
 {
     private const int MaxOverlays = 5;
     internal const string BackgroundFolder = "backgrounds";
@@ -124,7 +124,6 @@ internal class PreviewForm : Form
         NewCanvas();
         _main.PacketSent += ShowPackets;
         _main.ScreenSizeChanged += NewCanvas;
-        Localizer.LanguageChanged += ApplyTexts;
         ApplyTexts();
         Status.Text = Localizer.Translate("preview.hint");
     }
@@ -133,7 +132,6 @@ internal class PreviewForm : Form
     {
         _main.PacketSent -= ShowPackets;
         _main.ScreenSizeChanged -= NewCanvas;
-        Localizer.LanguageChanged -= ApplyTexts;
         foreach (var t in new[] { ScrollTimer, BlinkTimer, TimeTimer, BgTimer }) t.Dispose();
         base.OnFormClosed(e);
     }
@@ -460,7 +458,7 @@ internal class PreviewForm : Form
         catch (Exception ex) { SetStatus(string.Format(Localizer.Translate("preview.openFailFmt"), ex.Message)); }
     }
 
-    private void ApplyTexts()
+    protected override void ApplyTexts()
     {
         Text = string.Format(Localizer.Translate("preview.titleFmt"), _main.ScreenSize.Width, _main.ScreenSize.Height);
         _lblZoom.Text = Localizer.Translate("preview.zoomLabel");

@@ -3,7 +3,7 @@ namespace GD500Simulator;
 /// <summary>
 /// 화면 설정 창: 패널 크기·배열·커넥터·보드·색상·스캔을 골라 BuildScreenConfig를 보내고 미리보기 크기를 바꿈.
 /// </summary>
-internal class ScreenSettingsForm : Form
+internal class ScreenSettingsForm : LocalizedForm
 {
     private static readonly string[] ScanPatterns = { "32(A)", "16(A)", "16(B)", "8(A)", "8(B)", "4(A)", "4(B)", "4(C)" };
     private static readonly string[] ColorModes = { "12BPP(4096Color)", "6BPP(64Color)", "3BPP(8Color)" };
@@ -51,13 +51,6 @@ internal class ScreenSettingsForm : Form
         _btnClose.Click += (s, e) => Close();
 
         ApplyTexts();
-        Localizer.LanguageChanged += ApplyTexts;
-    }
-
-    protected override void OnFormClosed(FormClosedEventArgs e)
-    {
-        Localizer.LanguageChanged -= ApplyTexts;
-        base.OnFormClosed(e);
     }
 
     private void Row(int row, Label title, params Control[] rest)
@@ -94,7 +87,7 @@ internal class ScreenSettingsForm : Form
             ((Localizer.Item)Connectors.SelectedItem).Value));
     }
 
-    private void ApplyTexts()
+    protected override void ApplyTexts()
     {
         Text = Localizer.Translate("screen.title");
         _lblSingle.Text = Localizer.Translate("screen.singlePanel");
