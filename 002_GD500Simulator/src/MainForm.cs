@@ -98,7 +98,7 @@ internal class MainForm : LocalizedForm
         Place(_btnCtrlReset, 425, cy, 110);
         cy += 32;
         Place(_btnBrightness, 10, cy, 95); Place(Brightness, 110, cy + 2, 60);
-        Place(_btnBackground, 210, cy, 95); Place(BackgroundList, 308, cy + 2, 130);
+        Place(_btnBackground, 210, cy, 120); Place(BackgroundList, 333, cy + 2, 130);
         _btnClearScreen.Click += (s, e) => SendPacket(PacketBuilder.ClearScreen());
         _btnPowerOn.Click += (s, e) => SendPacket(PacketBuilder.PowerOn());
         _btnColorFill.Click += (s, e) => SendPacket(PacketBuilder.ColorFill(int.Parse(((Localizer.Item)ColorList.SelectedItem).Value)));

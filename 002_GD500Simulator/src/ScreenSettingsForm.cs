@@ -25,7 +25,7 @@ internal class ScreenSettingsForm : LocalizedForm
     public ScreenSettingsForm(MainForm main)
     {
         _main = main;
-        ClientSize = new Size(380, 300);
+        ClientSize = new Size(450, 300);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterParent;
         Font = main.Font;
@@ -44,8 +44,8 @@ internal class ScreenSettingsForm : LocalizedForm
         Colors.SelectedItem = string.IsNullOrEmpty(Mina2FontRenderer.ColorMode) ? ColorModes[0] : Mina2FontRenderer.ColorMode;
         Scan.SelectedIndex = 0;
 
-        Apply.SetBounds(190, 260, 85, 30);
-        _btnClose.SetBounds(285, 260, 85, 30);
+        Apply.SetBounds(260, 260, 85, 30);
+        _btnClose.SetBounds(355, 260, 85, 30);
         Controls.AddRange(new Control[] { Apply, _btnClose });
         Apply.Click += (s, e) => DoApply();
         _btnClose.Click += (s, e) => Close();
@@ -61,7 +61,7 @@ internal class ScreenSettingsForm : LocalizedForm
         int x = 135;
         foreach (var c in rest)
         {
-            int w = c is NumericUpDown ? 55 : c is ComboBox ? 150 : 35;
+            int w = c is NumericUpDown ? 55 : c is ComboBox ? 150 : 45;
             c.SetBounds(x, c is Label ? y + 3 : y, w, c is Label ? 20 : 24);
             Controls.Add(c);
             x += w + 3;
