@@ -47,6 +47,7 @@ internal class PreviewForm : LocalizedForm
     internal readonly TextBox OverlayText = new();
 
     internal readonly System.Windows.Forms.Timer ScrollTimer = new(), BlinkTimer = new(), TimeTimer = new(), BgTimer = new();
+    private System.Windows.Forms.Timer[] Timers => new[] { ScrollTimer, BlinkTimer, TimeTimer, BgTimer };
     private TextDisplayCommand? _scrollCmd, _blinkCmd;
     private string _blinkPacket = "";
     private int _scrollOffset, _scrollEnd, _scrollHoldAt, _holdTicks;
@@ -132,7 +133,7 @@ internal class PreviewForm : LocalizedForm
     {
         _main.PacketSent -= ShowPackets;
         _main.ScreenSizeChanged -= NewCanvas;
-        foreach (var t in new[] { ScrollTimer, BlinkTimer, TimeTimer, BgTimer }) t.Dispose();
+        foreach (var t in Timers) t.Dispose();
         base.OnFormClosed(e);
     }
 
@@ -154,7 +155,7 @@ internal class PreviewForm : LocalizedForm
 
     private void StopAnimations()
     {
-        foreach (var t in new[] { ScrollTimer, BlinkTimer, TimeTimer, BgTimer }) t.Stop();
+        foreach (var t in Timers) t.Stop();
     }
 
     internal void ClearCanvas()
@@ -206,8 +207,9 @@ internal class PreviewForm : LocalizedForm
             _scrollCmd = cmd;
             int regionW = (cmd.EndX == 0 ? Canvas.Width : cmd.EndX) - cmd.StartX;
             _scrollOffset = 0;
-            _scrollHoldAt = Math.Min(regionW, _renderer.CalcTextWidth(cmd));
-            _scrollEnd = regionW + _renderer.CalcTextWidth(cmd);
+            int textW = _renderer.CalcTextWidth(cmd);
+            _scrollHoldAt = Math.Min(regionW, textW);
+            _scrollEnd = regionW + textW;
             _holdTicks = 0;
             ScrollTimer.Interval = Math.Max(10, 100 / Math.Max(1, cmd.ScrollSpeedX));
             ScrollTimer.Start();
