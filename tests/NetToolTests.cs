@@ -62,7 +62,9 @@ public class NetToolTests : IDisposable
         p.LocalIP = "192.168.3.77";
 
         Assert.True(await _scanner.WriteParametersAsync(dev, p));
-        Assert.Contains((await Search()), d => d.MacAddress == dev.MacAddress && d.LocalIP == "192.168.3.77");
+        p.LocalIP = "192.168.3.78";
+        Assert.True(await _scanner.WriteParametersAsync(dev, p));
+        Assert.Contains((await Search()), d => d.MacAddress == dev.MacAddress && d.LocalIP == "192.168.3.78");
 
         dev = (await Search()).First(d => d.MacAddress == dev.MacAddress);
         await _scanner.RestoreAsync(dev);

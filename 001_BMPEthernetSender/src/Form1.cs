@@ -58,8 +58,8 @@ namespace BMPEthernetSender
         // 멤버 변수
         private TcpClient? tcpClient;
         /// <summary>
-        /// Both exist only while a transfer runs; the transfer's finally block closes them and sets
-        /// them to null.
+        /// Both exist only while a transfer runs; the transfer's finally block, or OnFormClosed,
+        /// closes them and sets them to null.
         /// </summary>
         private NetworkStream? networkStream;
         /// <summary>
@@ -410,7 +410,8 @@ namespace BMPEthernetSender
             {
                 // Any exception from the transfer ends here, including a connect timeout or
                 // exhausted retries. The transfer's finally block has already closed the
-                // connection.
+                // connection. A transfer ended by closing the window reports nothing.
+                if (IsDisposed) return;
                 lblStatus.Text = $"전송 실패: {ex.Message}";
                 lblStatus.ForeColor = System.Drawing.Color.Red;
                 MessageBox.Show($"전송 실패: {ex.Message}", "오류", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -507,8 +508,8 @@ namespace BMPEthernetSender
                     int attempts = 0;
 
                     // Also ends when a reply reports the file complete, even in the middle of
-                    // retries.
-                    while (!packetSent && attempts < MAX_RETRIES && !isFileTransferCompleted)
+                    // retries, or when closing the window has cleared the stream.
+                    while (!packetSent && attempts < MAX_RETRIES && !isFileTransferCompleted && networkStream != null)
                     {
                         try
                         {
@@ -628,7 +629,7 @@ namespace BMPEthernetSender
                     int finalPacketNumber = fullPackets;
                     byte actualPacketNumber = (byte)(finalPacketNumber % 256);
 
-                    while (!finalPacketSent && attempts < MAX_RETRIES && !isFileTransferCompleted)
+                    while (!finalPacketSent && attempts < MAX_RETRIES && !isFileTransferCompleted && networkStream != null)
                     {
                         try
                         {
@@ -1047,8 +1048,8 @@ namespace BMPEthernetSender
         }
 
         /// <summary>
-        /// Closes a connection still open when the form closes; after a finished transfer both
-        /// fields are already null.
+        /// Closes a connection still open when the form closes and clears both fields, so a
+        /// transfer still running stops retrying; after a finished transfer both are already null.
         /// </summary>
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
@@ -1057,6 +1058,8 @@ namespace BMPEthernetSender
             {
                 networkStream?.Close();
                 tcpClient?.Close();
+                networkStream = null;
+                tcpClient = null;
             }
             catch (Exception)
             {

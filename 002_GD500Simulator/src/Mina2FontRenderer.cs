@@ -5,12 +5,16 @@ namespace GD500Simulator;
 
 /// <summary>
 /// Draws bitmap-font glyphs straight into locked 32-bit BitmapData, one int per pixel. Pixels that
-/// fall outside bmpW x bmpH are clipped, so glyphs may start off-screen.
+/// fall outside bmpW x bmpH, or outside Clip when it is set, are clipped, so glyphs may start
+/// off-screen.
 /// </summary>
 static class Mina2FontRenderer
 {
     // 색상 모드 (외부에서 설정)
     public static string ColorMode = "";
+
+    // 글리프를 그릴 영역 (스크롤 프레임이 섹션으로 설정, null이면 비트맵 전체)
+    public static Rectangle? Clip;
 
     // 0–7: 기본 8색 / 8–14: 어두운 버전 / 15 이후: 추가 색상
     public static readonly Color[] Colors =
@@ -477,7 +481,7 @@ static class Mina2FontRenderer
     {
         // The unsigned cast rejects negative coordinates in the same test, because -1 becomes
         // 4294967295.
-        if ((uint)x >= (uint)w || (uint)y >= (uint)h) return;
+        if ((uint)x >= (uint)w || (uint)y >= (uint)h || Clip is { } clip && !clip.Contains(x, y)) return;
         // Rows are addressed by Stride, not w * 4. bd must stay locked and be 32 bits per pixel
         // for the int write.
         int* row = (int*)((byte*)bd.Scan0 + y * bd.Stride);

@@ -396,8 +396,9 @@ internal class PreviewRenderer
     }
 
     /// <summary>
-    /// Counts the characters that get drawn. It skips /C codes with a valid colour char and /F1 to
-    /// /F6, and the result sets the number of justify gaps.
+    /// Counts the characters that get drawn. It skips /C codes with a valid colour char and the /F
+    /// codes that rendering consumes (/F0 to /F9, /FA and /FB), and the result sets the number of
+    /// justify gaps.
     /// </summary>
     public int CalcCharCount(TextDisplayCommand cmd)
     {
@@ -410,7 +411,7 @@ internal class PreviewRenderer
             if (i + 2 < msg.Length && msg[i] == '/')
             {
                 if (msg[i + 1] == 'C' && PacketParser.ParseColorChar(msg[i + 2]) >= 0) { i += 3; continue; }
-                if (msg[i + 1] == 'F' && msg[i + 2] >= '1' && msg[i + 2] <= '6') { i += 3; continue; }
+                if (msg[i + 1] == 'F' && (msg[i + 2] >= '0' && msg[i + 2] <= '9' || msg[i + 2] == 'A' || msg[i + 2] == 'B')) { i += 3; continue; }
             }
             count++;
             i++;
@@ -520,8 +521,9 @@ internal class PreviewRenderer
 
     /// <summary>
     /// Draws one scroll frame with the text starting at sx1 - scrollOffset. Offset 0 starts at the
-    /// right edge, so nothing is drawn, and larger offsets move the text left. Primitives are
-    /// redrawn but neither stored nor recorded as section bounds.
+    /// right edge, so nothing is drawn, and larger offsets move the text left. The glyphs are
+    /// clipped to the section, the area the next frame clears. Primitives are redrawn but neither
+    /// stored nor recorded as section bounds.
     /// </summary>
     public Bitmap RenderScrollFrame(TextDisplayCommand cmd, int scrollOffset)
     {
@@ -534,9 +536,10 @@ internal class PreviewRenderer
             ClearRegion(bd, sx0, sy0, sx1, sy1);
             RedrawPersistentPrimitives(bd, sx0, sy0, sx1, sy1);
             DrawPrimitives(bd, cmd);
+            Mina2FontRenderer.Clip = Rectangle.FromLTRB(sx0, sy0, sx1, sy1);
             RenderText(bd, cmd, sx0, sy0, sx1, sy1, textStartX: sx1 - scrollOffset);
         }
-        finally { _canvas.UnlockBits(bd); }
+        finally { Mina2FontRenderer.Clip = null; _canvas.UnlockBits(bd); }
         return _canvas;
     }
 

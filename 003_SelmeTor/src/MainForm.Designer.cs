@@ -242,10 +242,10 @@ public class MainForm : Form
         _listDevices.SelectedIndexChanged += (s, e) =>
         {
             if (_listDevices.SelectedItems.Count > 0 &&
-                _listDevices.SelectedItems[0].Tag is NT1Device dev && dev.IsParametersLoaded)
+                _listDevices.SelectedItems[0].Tag is NT1Device dev)
             {
                 _selectedDevice = dev;
-                PopulateFields(dev);
+                if (dev.IsParametersLoaded) PopulateFields(dev); else ClearFields();
             }
         };
 
@@ -260,8 +260,9 @@ public class MainForm : Form
             g.FillRectangle(hbrush, r);
             using var sepPen = new Pen(Color.FromArgb(30, 60, 130));
             g.DrawLine(sepPen, r.Right - 1, r.Top, r.Right - 1, r.Bottom);
+            using var headerFont = new Font("맑은 고딕", 8.8f, FontStyle.Bold);
             TextRenderer.DrawText(g, e.Header!.Text,
-                new Font("맑은 고딕", 8.8f, FontStyle.Bold), new Rectangle(r.X + 6, r.Y, r.Width - 6, r.Height),
+                headerFont, new Rectangle(r.X + 6, r.Y, r.Width - 6, r.Height),
                 Color.White, TextFormatFlags.VerticalCenter);
         };
 
@@ -768,8 +769,9 @@ public class MainForm : Form
                 bounds.Right - 2, bounds.Top + 1);
         }
 
+        using var tabFont = new Font("맑은 고딕", 9f, sel ? FontStyle.Bold : FontStyle.Regular);
         TextRenderer.DrawText(e.Graphics, tab.Text,
-            new Font("맑은 고딕", 9f, sel ? FontStyle.Bold : FontStyle.Regular),
+            tabFont,
             bounds, fg, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
     }
 

@@ -7,6 +7,7 @@ namespace SelmeTor.Protocol
     public class DeviceScanner : IDisposable
     {
         private UdpClient? _udp;
+        private IPAddress _bindAddress = IPAddress.Any;
         private readonly Dictionary<string, NT1Device> _devices = new();
 
         private const int DISCOVERY_TIMEOUT_MS = 600;
@@ -28,12 +29,12 @@ namespace SelmeTor.Protocol
 
         /// <summary>
         /// Closes any previous socket first, because every socket binds host port 1902 and a second
-        /// bind would fail while the old one is open.
+        /// bind would fail while the old one is open. It binds the PC address of the last search.
         /// </summary>
         private UdpClient CreateUdp(int receiveTimeoutMs = 100)
         {
             _udp?.Close();
-            _udp = new UdpClient(1902);
+            _udp = new UdpClient(new IPEndPoint(_bindAddress, 1902));
             _udp.EnableBroadcast = true;
             _udp.Client.ReceiveTimeout = receiveTimeoutMs;
             return _udp;
@@ -47,6 +48,7 @@ namespace SelmeTor.Protocol
         public async Task SearchAsync(string bindIp = "0.0.0.0")
         {
             _devices.Clear();
+            _bindAddress = IPAddress.Parse(bindIp);
             var udp = CreateUdp(50);
 
             Log("Searching... (PC: " + bindIp + ")");
@@ -231,7 +233,10 @@ namespace SelmeTor.Protocol
             }
 
             // The cached state is updated only on a fully acknowledged write; the verify path
-            // refreshes it by re-reading instead.
+            // refreshes it by re-reading instead. The stored checksum follows the new data, so a
+            // later write adjusts it from there.
+            dev.PageChecksum[0] = NT1Protocol.ComputeNewChecksum(
+                dev.PageChecksum[0] ?? new byte[4], dev.OriginalPageData[0] ?? page0, page0);
             dev.PageData[0] = page0;
             dev.OriginalPageData[0] = (byte[])page0.Clone();
             dev.LocalIP = parameters.LocalIP;

@@ -9,13 +9,16 @@ namespace SelmeTor.Protocol;
 
 /// <summary>
 /// Finds devices by UDP broadcast, reads their six 8-byte parameter pages, and writes or reboots
-/// them; one socket and one token source serve a whole search, so reads and writes only work while
-/// a search is running.
+/// them; one socket, one listener and one token source serve a search and the reads, writes and
+/// reboots after it, until the next search or Dispose closes them.
 /// </summary>
 public sealed class DeviceScanner : IDisposable
 {
     private UdpClient? _udp;
     private CancellationTokenSource? _cts;
+    // Page reads waiting for their reply, by MAC, page and transaction id; the listener hands each
+    // reply to its read.
+    private readonly ConcurrentDictionary<(string, byte, byte), TaskCompletionSource<byte[]>> _pendingReads = new();
 
     public event Action<NT1Device>? DeviceFound;
     public event Action<NT1Device>? ParametersLoaded;
@@ -40,6 +43,12 @@ public sealed class DeviceScanner : IDisposable
                     var result = await _udp.ReceiveAsync(_cts.Token);
                     var pkt = result.Buffer;
                     if (pkt.Length < 25 || pkt[0] != Protocol.SPECIAL_COMMAND) continue;
+                    if (pkt[15] == Protocol.PROTOCOL_READ &&
+                        _pendingReads.TryRemove((FormatMac(pkt, 3), pkt[16], pkt[17]), out var read))
+                    {
+                        read.TrySetResult(pkt);
+                        continue;
+                    }
                     // Replies whose bytes 13 and 15 differ by more than 5 are dropped, as is any
                     // reply whose byte 17 is not 10; only packets passing both checks count as
                     // search answers.
@@ -83,20 +92,15 @@ public sealed class DeviceScanner : IDisposable
             while (DateTimeOffset.UtcNow < deadline && !_cts.Token.IsCancellationRequested)
                 await Task.Delay(50);
             // Extra grace so that page reads started near the deadline can finish before the
-            // socket is closed.
+            // list is returned.
             await Task.Delay(500);
         }
-        finally
+        catch
         {
+            // A failed search closes its socket; a finished one keeps the socket and the listener
+            // for the reads, writes, reboots and restores that follow.
             StopSearch();
-            try { _cts.Cancel(); } catch { }
-            try { _udp?.Close(); } catch { }
-            _udp = null;
-            // Waits at most 2 seconds for the listener to stop before the token source is
-            // disposed.
-            try { await listenTask.WaitAsync(TimeSpan.FromSeconds(2)); } catch { }
-            _cts.Dispose();
-            _cts = null;
+            throw;
         }
         return found.Values.ToList();
     }
@@ -145,6 +149,8 @@ public sealed class DeviceScanner : IDisposable
         buf[16] = page;
         buf[17] = tid;
 
+        // The listener is the only receiver on the socket; it completes this read with the reply.
+        var reply = _pendingReads[(dev.MacAddress, page, tid)] = new TaskCompletionSource<byte[]>();
         await _udp!.SendAsync(buf, buf.Length, new IPEndPoint(IPAddress.Broadcast, Protocol.PORT));
         using var innerCts = new CancellationTokenSource(timeoutMs);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cts, innerCts.Token);
@@ -152,10 +158,7 @@ public sealed class DeviceScanner : IDisposable
         {
             while (!linked.Token.IsCancellationRequested)
             {
-                // This receive runs at the same time as the search listener's receive on the same
-                // socket, so a reply can be taken by either one.
-                var result = await _udp.ReceiveAsync(linked.Token);
-                var pkt = result.Buffer;
+                var pkt = await reply.Task.WaitAsync(linked.Token);
                 if (pkt.Length < 25 || pkt[0] != Protocol.SPECIAL_COMMAND) continue;
                 if (FormatMac(pkt, 3) != dev.MacAddress) continue;
                 if (pkt[15] != Protocol.PROTOCOL_READ) continue;
@@ -171,6 +174,7 @@ public sealed class DeviceScanner : IDisposable
         catch (OperationCanceledException) when (!cts.IsCancellationRequested) { }
         catch (OperationCanceledException) { throw; }
         catch (ObjectDisposedException) { return null; }
+        finally { _pendingReads.TryRemove((dev.MacAddress, page, tid), out _); }
         return null;
     }
 
