@@ -168,6 +168,7 @@ namespace SelmeTor.Protocol
             DrainBuffer();
 
             bool allAcked = true;
+            byte[] page0Checksum = new byte[4];
             for (int page = 0; page <= 5; page++)
             {
                 // Pages never read are sent as zero-filled buffers of the expected size, with an
@@ -180,6 +181,7 @@ namespace SelmeTor.Protocol
                 byte[] checksum = origData != null && !data.SequenceEqual(origData)
                     ? NT1Protocol.ComputeNewChecksum(oldChecksum, origData, data)
                     : oldChecksum;
+                if (page == 0) page0Checksum = checksum;
                 byte[] req = NT1Protocol.BuildWriteRequest(dev.MacBytes, page, checksum, data);
 
                 udp.Send(req, req.Length, target);
@@ -233,10 +235,9 @@ namespace SelmeTor.Protocol
             }
 
             // The cached state is updated only on a fully acknowledged write; the verify path
-            // refreshes it by re-reading instead. The stored checksum follows the new data, so a
-            // later write adjusts it from there.
-            dev.PageChecksum[0] = NT1Protocol.ComputeNewChecksum(
-                dev.PageChecksum[0] ?? new byte[4], dev.OriginalPageData[0] ?? page0, page0);
+            // refreshes it by re-reading instead. The stored checksum becomes the one just sent
+            // with the new data, so a later write adjusts it from there.
+            dev.PageChecksum[0] = page0Checksum;
             dev.PageData[0] = page0;
             dev.OriginalPageData[0] = (byte[])page0.Clone();
             dev.LocalIP = parameters.LocalIP;

@@ -34,7 +34,7 @@ public sealed class DeviceScanner : IDisposable
         _udp = new UdpClient(new IPEndPoint(IPAddress.Parse(bindIp), port));
         _udp.EnableBroadcast = true;
         var deviceCompleteGuard = new ConcurrentDictionary<string, bool>();
-        var listenTask = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
