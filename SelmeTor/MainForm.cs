@@ -30,10 +30,10 @@ public class MainForm : Form
     private        ListView             _listDevices = null!;
     private        RichTextBox          _txtLog = null!;
     private        Button               _btnSearch = null!;
-    private        ComboBox             _cmbBlindIP = null!;
+    private        ComboBox             _cmbBindIP = null!;
     private        TabControl           _tabs = null!;
     private        Button               _btnSave = null!;
-    private        Button               _btnReboot = null!;
+    private        Button               _btnApply = null!;
     private        Button               _btnRestore = null!;
     private        ProgressBar          _progressBar = null!;
     private        Label                _lblStatus = null!;
@@ -99,14 +99,14 @@ public class MainForm : Form
             using var pen = new Pen(Color.FromArgb(190, 205, 230));
             e.Graphics.DrawLine(pen, 0, toolbar.Height - 1, toolbar.Width, toolbar.Height - 1);
         };
-        var lblBlind = new Label
+        var lblBind = new Label
         {
             Text      = "My PC IP:", AutoSize = true,
             ForeColor = Color.FromArgb(50, 60, 90),
             Font = new Font("맑은 고딕", 9f),
             Location = new Point(10, 11),
         };
-        _cmbBlindIP = new ComboBox
+        _cmbBindIP = new ComboBox
         {
             Location = new Point(70, 8), Width = 140, Height = STATUSBAR_HEIGHT,
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -120,14 +120,14 @@ public class MainForm : Form
             .SelectMany(n => n.GetIPProperties().UnicastAddresses)
             .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             .Select(a => a.Address.ToString()))
-            _cmbBlindIP.Items.Add(ip);
-        if (_cmbBlindIP.Items.Count > 0) _cmbBlindIP.SelectedIndex = 0;
+            _cmbBindIP.Items.Add(ip);
+        if (_cmbBindIP.Items.Count > 0) _cmbBindIP.SelectedIndex = 0;
 
         _btnSearch = MakeBtn("🔍  Search", 220, 6, 100, 26, C_ACCENT);
         _btnSearch.Font = new Font("맑은 고딕", 9f, FontStyle.Bold);
         _btnSearch.Click += async (s, e) => await DoSearch();
 
-        toolbar.Controls.AddRange([lblBlind, _cmbBlindIP, _btnSearch]);
+        toolbar.Controls.AddRange([lblBind, _cmbBindIP, _btnSearch]);
 
         // ── 2) 하단 상태바 ─────────────────────────────────────────────
         var statusBar = new Panel
@@ -219,8 +219,6 @@ public class MainForm : Form
             SplitterWidth = 8,
             BackColor     = C_PANEL_BG
         };
-
-        var splitLeft  = _splitLeft;
 
         // 장비 목록 (상단)
         _listDevices = new ListView
@@ -322,11 +320,11 @@ public class MainForm : Form
         plLog.Controls.Add(_txtLog);
         plLog.Controls.Add(SectionLabel("Log", DockStyle.Top));
 
-        splitLeft.Panel1.BackColor = C_PANEL_BG;
-        splitLeft.Panel2.BackColor = C_PANEL_BG;
-        splitLeft.Panel1.Controls.Add(plDev);
-        splitLeft.Panel2.Controls.Add(plLog);
-        panel.Controls.Add(splitLeft);
+        _splitLeft.Panel1.BackColor = C_PANEL_BG;
+        _splitLeft.Panel2.BackColor = C_PANEL_BG;
+        _splitLeft.Panel1.Controls.Add(plDev);
+        _splitLeft.Panel2.Controls.Add(plLog);
+        panel.Controls.Add(_splitLeft);
     }
 
     // ── 우측 패널 ────────────────────────────────────────────────────────
@@ -349,9 +347,9 @@ public class MainForm : Form
         // 행2: 버튼바 = 38 고정
         // 행3: 메모 = 190 고정
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 394f));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 2f));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 38f));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 190f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, PARAM_BOTTOM_GAP));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, BUTTONBAR_ROW_HEIGHT));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, MEMO_ROW_HEIGHT));
 
         // 탭 — 사각형 파란 상단 선
         _tabs = new TabControl
@@ -396,18 +394,18 @@ public class MainForm : Form
         };
         _btnSave    = MakeBtn("", 0, 0, 0, 0,
                               C_BTN_APPLY);
-        _btnReboot   = MakeBtn("✔  Apply", 0, 0, 110, 26, C_BTN_APPLY);
+        _btnApply   = MakeBtn("✔  Apply", 0, 0, 110, 26, C_BTN_APPLY);
         _btnRestore  = MakeBtn("⟲  Factory reset", 0, 0, 130, 26, C_BTN_RESET);
-        _btnReboot.Font   = new Font("맑은 고딕", 10f, FontStyle.Bold);
+        _btnApply.Font   = new Font("맑은 고딕", 10f, FontStyle.Bold);
         _btnRestore.Font  = new Font("맑은 고딕", 10f, FontStyle.Bold);
         _btnSave.Visible  = false;
-        _btnReboot.Anchor = AnchorStyles.None;
+        _btnApply.Anchor = AnchorStyles.None;
         _btnRestore.Anchor = AnchorStyles.None;
 
-        _btnReboot.Click  += async (s, e) => await DoApply();
+        _btnApply.Click  += async (s, e) => await DoApply();
         _btnRestore.Click += (s, e) => DoRestore();
 
-        btnBar.Controls.Add(_btnReboot,  1, 0);
+        btnBar.Controls.Add(_btnApply,  1, 0);
         btnBar.Controls.Add(_btnRestore, 2, 0);
 
         // 간단 Memo
@@ -524,7 +522,7 @@ public class MainForm : Form
         _listDevices.Items.Clear();
         ClearFields();
         _selectedDevice = null;
-        try   { var bindIp = _cmbBlindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
+        try   { var bindIp = _cmbBindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
         catch (Exception ex) { AppendLog("Error: " + ex.Message); }
         finally              { SetBusy(false, "Done"); }
     }
@@ -572,7 +570,7 @@ public class MainForm : Form
         _selectedDevice = null;
         ClearFields();
 
-        try   { var bindIp = _cmbBlindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
+        try   { var bindIp = _cmbBindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
         catch (Exception ex) { AppendLog("Re-scan error: " + ex.Message); }
         finally         { SetBusy(false, "Applied"); }
     }
@@ -601,7 +599,7 @@ public class MainForm : Form
         _selectedDevice = null;
         ClearFields();
 
-        try   { var bindIp = _cmbBlindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
+        try   { var bindIp = _cmbBindIP.SelectedItem?.ToString() ?? "0.0.0.0"; await _scanner.SearchAsync(bindIp); }
         catch (Exception ex) { AppendLog("Re-scan error: " + ex.Message); }
         finally         { SetBusy(false, "Factory reset done"); }
     }
@@ -723,7 +721,7 @@ public class MainForm : Form
         _busy = b;
         var canUse = !b;
         _btnSearch.Enabled  = canUse;
-        _btnReboot.Enabled  = canUse;
+        _btnApply.Enabled  = canUse;
         _btnRestore.Enabled = canUse;
         SetStatus(s);
     }
@@ -745,8 +743,8 @@ public class MainForm : Form
     // ── 탭 그리기 (사각형 파란 상단 선) ──────────────────────────────
     private void DrawTabs(object? sender, DrawItemEventArgs e)
     {
-        var tcs     = (TabControl)sender!;
-        var tab     = tcs.TabPages[e.Index];
+        var tabControl = (TabControl)sender!;
+        var tab     = tabControl.TabPages[e.Index];
         var bounds  = e.Bounds;
         bool sel    = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
 
@@ -882,7 +880,7 @@ public class MainForm : Form
         Text      = text,
         Dock      = dock,
         Height    = 22,
-        BackColor = Color.FromArgb(30, 80, 160),
+        BackColor = C_ACCENT,
         ForeColor = Color.White,                      // 흰 글씨로 밝게
         Font      = new Font("맑은 고딕", 8.5f, FontStyle.Bold),
         TextAlign = ContentAlignment.MiddleLeft,

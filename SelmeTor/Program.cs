@@ -1,5 +1,3 @@
-using SelmeTor;
-
 namespace SelmeTor
 {
     /// <summary>

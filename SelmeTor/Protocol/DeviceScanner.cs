@@ -34,7 +34,7 @@ namespace SelmeTor.Protocol
         private UdpClient CreateUdp(int receiveTimeoutMs = 100)
         {
             _udp?.Close();
-            _udp = new UdpClient(new IPEndPoint(_bindAddress, 1902));
+            _udp = new UdpClient(new IPEndPoint(_bindAddress, NT1Protocol.HOST_PORT));
             _udp.EnableBroadcast = true;
             _udp.Client.ReceiveTimeout = receiveTimeoutMs;
             return _udp;

@@ -87,7 +87,7 @@ public sealed class DeviceScanner : IDisposable
         }, _cts.Token);
         try
         {
-            await SendReadOneMessageAsync();
+            await SendSearchRequestAsync();
             var deadline = DateTimeOffset.UtcNow.AddMilliseconds(waitMs);
             while (DateTimeOffset.UtcNow < deadline && !_cts.Token.IsCancellationRequested)
                 await Task.Delay(50);
@@ -119,7 +119,7 @@ public sealed class DeviceScanner : IDisposable
         dev.IsParametersLoaded = true;
     }
 
-    private async Task SendReadOneMessageAsync()
+    private async Task SendSearchRequestAsync()
     {
         var buf = new byte[18];
         buf[0] = Protocol.SPECIAL_COMMAND;

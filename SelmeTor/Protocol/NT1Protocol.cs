@@ -107,9 +107,9 @@ namespace SelmeTor.Protocol
         public static byte[] ComputeNewChecksum(byte[] oldChecksum, byte[] oldData, byte[] newData)
         {
             ushort oldCrc = (ushort)(oldChecksum[0] | (oldChecksum[1] << 8));
-            ushort otherCrc = Crc16Ibm(oldData, 0);
-            ushort newCrc = Crc16Ibm(newData, 0);
-            ushort result = (ushort)(oldCrc ^ otherCrc ^ newCrc);
+            ushort oldDataCrc = Crc16Ibm(oldData, 0);
+            ushort newDataCrc = Crc16Ibm(newData, 0);
+            ushort result = (ushort)(oldCrc ^ oldDataCrc ^ newDataCrc);
             return new byte[] { (byte)(result & 0xFF), (byte)(result >> 8), oldChecksum.Length > 2 ? oldChecksum[2] : (byte)0, oldChecksum.Length > 3 ? oldChecksum[3] : (byte)0 };
         }
 
