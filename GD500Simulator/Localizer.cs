@@ -51,7 +51,7 @@ namespace GD500Simulator
             /// The key is stored instead of the translated text so the display follows later
             /// language switches.
             /// </summary>
-            private readonly string _krKey;
+            private readonly string _key;
             /// <summary>
             /// Value never passes through the table and stays the same in both languages, so code
             /// that acts on a selection should read Value rather than the displayed text.
@@ -61,13 +61,13 @@ namespace GD500Simulator
             /// Neither argument is checked for null. A null key throws from Translate when the item
             /// is first displayed.
             /// </summary>
-            public Item(string value, string krKey) { Value = value; _krKey = krKey; }
+            public Item(string value, string key) { Value = value; _key = key; }
             /// <summary>
             /// The key is translated on every call, so list controls that display an Item through
             /// ToString show the current language once they redraw. Nothing here redraws them; a
             /// LanguageChanged handler has to refresh the list.
             /// </summary>
-            public override string ToString() => Localizer.Translate(_krKey);
+            public override string ToString() => Localizer.Translate(_key);
         }
 
         /// <summary>

@@ -54,9 +54,7 @@ public static class PacketBuilder
     {
         // Any index outside _relayCodes sends "000", the same as index 0, so the packet always
         // carries six digits.
-        string a = RelayCode(relay1Idx);
-        string b = RelayCode(relay2Idx);
-        return "#{Cr" + a + b + "}#";
+        return "#{Cr" + RelayCode(relay1Idx) + RelayCode(relay2Idx) + "}#";
     }
 
     public static string RelayCode(int idx)
@@ -93,7 +91,7 @@ public static class PacketBuilder
     {
         // Unknown patterns fall back to subtype 0 and scan code "16". "32(A)", "16(A)" and "8(A)"
         // share subtype 0 and differ only in scanCode.
-        int subType1IdxVal = scanPattern switch
+        int scanSubType = scanPattern switch
         {
             "32(A)" or "16(A)" or "8(A)" => 0,
             "8(B)" => 1,
@@ -130,11 +128,11 @@ public static class PacketBuilder
         };
 
         // 연결 방식이 "2개"일 때만 _L2 필드를 붙이고, 그 외에는 생략
-        string ea4Suffix = connectorMode == "2개" ? "_L2" : "";
+        string connectorSuffix = connectorMode == "2개" ? "_L2" : "";
 
         // Example: (4,2,8,2,"3BPP(8Color)","16(B)","2개") produces
         // "#{CS4_16_064x032_128x032_M1_L2}#".
-        return $"#{{CS{subType1IdxVal}_{scanCode}_{singlePixW:D3}x{singlePixH:D3}_{totalPixW:D3}x{totalPixH:D3}_{colorCode}{ea4Suffix}}}#";
+        return $"#{{CS{scanSubType}_{scanCode}_{singlePixW:D3}x{singlePixH:D3}_{totalPixW:D3}x{totalPixH:D3}_{colorCode}{connectorSuffix}}}#";
     }
 
     /// <summary>#{CV_18.03.23:15:23}# 응답 → 버전 문자열 추출</summary>

@@ -436,11 +436,11 @@ internal class PreviewRenderer
                     cmd.FontSize == 3 ? 16 : cmd.FontSize == 5 ? 16 : cmd.FontSize == 8 ? 24 :
                     cmd.FontSize == 9 ? 14 : cmd.FontSize == 10 ? 56 : 32;
 
-        int fnd = cmd.FontSize == 10 ? 56 : cmd.FontSize == 11 ? 64 :
-                  cmd.FontSize == 12 ? 41 : cmd.FontSize == 13 || cmd.FontSize == 14 ? 32 :
-                  cmd.FontSize == 1 ? 8 :
-                  cmd.FontSize == 2 ? 14 : cmd.FontSize == 3 || cmd.FontSize == 5 ? 16 :
-                  cmd.FontSize == 8 || cmd.FontSize == 9 ? 24 : 32;
+        int lineHeight = cmd.FontSize == 10 ? 56 : cmd.FontSize == 11 ? 64 :
+                         cmd.FontSize == 12 ? 41 : cmd.FontSize == 13 || cmd.FontSize == 14 ? 32 :
+                         cmd.FontSize == 1 ? 8 :
+                         cmd.FontSize == 2 ? 14 : cmd.FontSize == 3 || cmd.FontSize == 5 ? 16 :
+                         cmd.FontSize == 8 || cmd.FontSize == 9 ? 24 : 32;
 
         int totalW = 0;
         string msg = cmd.Message;
@@ -461,20 +461,20 @@ internal class PreviewRenderer
                     int fi = char.IsDigit(fc) ? fc - '0' : fc - 'A' + 10;
                     // Maps the /F digit to an internal font size: 0→2, 1→3, 2→4, 3→5, 4→6, 6→8,
                     // 7→9. The codes 5, 8, 9, A and B map to none and are consumed without effect.
-                    int fontPx = fi switch { 7 => 9, 6 => 8, 4 => 6, 3 => 5, 2 => 4, 1 => 3, 0 => 2, _ => -1 };
-                    if (fontPx > 0)
+                    int newFontSize = fi switch { 7 => 9, 6 => 8, 4 => 6, 3 => 5, 2 => 4, 1 => 3, 0 => 2, _ => -1 };
+                    if (newFontSize > 0)
                     {
                         // For example, at size 8 (24 high), /F7 switches to size 9, which is also
                         // 24 high. /F2 (size 4, 32 high) is ignored.
-                        int fndPx = fontPx switch { 5 or 3 => 16, 2 => 14, 8 or 9 => 24, _ => 32 };
-                        if (fndPx == fnd)
+                        int newLineHeight = newFontSize switch { 5 or 3 => 16, 2 => 14, 8 or 9 => 24, _ => 32 };
+                        if (newLineHeight == lineHeight)
                         {
-                            if (fontPx == 2) { asciiAdv = 7; koAdv = 14; }
-                            else if (fontPx == 3) { asciiAdv = 8; koAdv = 16; }
-                            else if (fontPx == 5) { asciiAdv = 16; koAdv = 16; }
-                            else if (fontPx == 6) { asciiAdv = 32; koAdv = 32; }
-                            else if (fontPx == 8) { asciiAdv = 12; koAdv = 24; }
-                            else if (fontPx == 9) { asciiAdv = 14; koAdv = 14; }
+                            if (newFontSize == 2) { asciiAdv = 7; koAdv = 14; }
+                            else if (newFontSize == 3) { asciiAdv = 8; koAdv = 16; }
+                            else if (newFontSize == 5) { asciiAdv = 16; koAdv = 16; }
+                            else if (newFontSize == 6) { asciiAdv = 32; koAdv = 32; }
+                            else if (newFontSize == 8) { asciiAdv = 12; koAdv = 24; }
+                            else if (newFontSize == 9) { asciiAdv = 14; koAdv = 14; }
                             else { asciiAdv = 16; koAdv = 32; }
                         }
                     }
@@ -635,19 +635,19 @@ internal class PreviewRenderer
                 if (fc >= '0' && fc <= '9' || fc == 'A' || fc == 'B')
                 {
                     int fi = char.IsDigit(fc) ? fc - '0' : fc - 'A' + 10;
-                    int fontPx = fi switch
+                    int newFontSize = fi switch
                     {
                         7 => 9, 6 => 8, 4 => 6, 3 => 5, 2 => 4, 1 => 3, 0 => 2, _ => -1
                     };
-                    if (fontPx > 0)
+                    if (newFontSize > 0)
                     {
-                        int fndPx = fontPx switch
+                        int newLineHeight = newFontSize switch
                         {
                             5 or 3 => 16, 2 => 14, 8 or 9 => 24, _ => 32
                         };
-                        if (fndPx == charHeight)
+                        if (newLineHeight == charHeight)
                         {
-                            fs = fontPx;
+                            fs = newFontSize;
                             if (fs == 2) { charWidth = 7; koCharWidth = 14; charHeight = 14; }
                             else if (fs == 3) { charWidth = 8; koCharWidth = 16; charHeight = 16; }
                             else if (fs == 5) { charWidth = 16; koCharWidth = 16; charHeight = 16; }
@@ -720,19 +720,18 @@ internal class PreviewRenderer
                 }
                 else
                 {
-                    ushort ch = curChar;
-                    if (ch >= 0xAC00 && ch <= 0xD7A3)
+                    if (curChar >= 0xAC00 && curChar <= 0xD7A3)
                     {
                         if (fs == 2)
-                            Mina2FontRenderer.DrawKr14x14(bd, _w, _h, x, y, ch, curColor);
+                            Mina2FontRenderer.DrawKr14x14(bd, _w, _h, x, y, curChar, curColor);
                         else if (fs == 3)
-                            Mina2FontRenderer.DrawKr16x16(bd, _w, _h, x, y, ch, curColor);
+                            Mina2FontRenderer.DrawKr16x16(bd, _w, _h, x, y, curChar, curColor);
                         else if (fs == 8)
-                            Mina2FontRenderer.DrawKr24x24(bd, _w, _h, x, y, ch, curColor);
+                            Mina2FontRenderer.DrawKr24x24(bd, _w, _h, x, y, curChar, curColor);
                         else if (fs == 10)
-                            Mina2FontRenderer.DrawKr56x56(bd, _w, _h, x, y, ch, curColor);
+                            Mina2FontRenderer.DrawKr56x56(bd, _w, _h, x, y, curChar, curColor);
                         else if (fs != 1 && fs != 5 && fs != 6 && fs != 9 && !isFnd)
-                            Mina2FontRenderer.DrawKr32x32(bd, _w, _h, x, y, ch, curColor);
+                            Mina2FontRenderer.DrawKr32x32(bd, _w, _h, x, y, curChar, curColor);
                     }
                     else if (fs != 1)
                     {
