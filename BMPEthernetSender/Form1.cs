@@ -354,11 +354,11 @@ namespace BMPEthernetSender
                 long fileSize = fileInfo.Length;
                 // Same split the sender uses. Example: 1,300 bytes gives 2 full packets and 276
                 // remaining bytes, 3 packets in all, with the last padded by 236 zeros.
-                int totalPackets = (int)(fileSize / PACKET_DATA_SIZE);
+                int fullPackets = (int)(fileSize / PACKET_DATA_SIZE);
                 int remainingBytes = (int)(fileSize % PACKET_DATA_SIZE);
-                int actualPackets = totalPackets + (remainingBytes > 0 ? 1 : 0);
+                int totalPackets = fullPackets + (remainingBytes > 0 ? 1 : 0);
                 
-                lblStatus.Text = $"파일: {fileSize:N0}바이트, 패킷: {actualPackets}개 (일반:{totalPackets}, 마지막:{(remainingBytes > 0 ? remainingBytes + "바이트→512바이트패딩" : "없음")}) - GD500 호환";
+                lblStatus.Text = $"파일: {fileSize:N0}바이트, 패킷: {totalPackets}개 (일반:{fullPackets}, 마지막:{(remainingBytes > 0 ? remainingBytes + "바이트→512바이트패딩" : "없음")}) - GD500 호환";
                 lblStatus.ForeColor = System.Drawing.Color.Blue;
             }
         }
@@ -451,17 +451,17 @@ namespace BMPEthernetSender
                 tcpClient.SendBufferSize = 8192;
 
                 // 비동기 연결 시도 (타임아웃 5초)
-                var connectTask = tcpClient.BeginConnect(targetIP, targetPort, null, null);
+                var connectResult = tcpClient.BeginConnect(targetIP, targetPort, null, null);
                 
                 // BeginConnect plus a wait on its handle bounds the connect time. On timeout the
                 // throw reaches finally, which closes the client and abandons the pending connect.
-                if (!connectTask.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(CONNECTION_TIMEOUT_MS)))
+                if (!connectResult.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(CONNECTION_TIMEOUT_MS)))
                 {
                     throw new TimeoutException($"GD500 연결 타임아웃 ({CONNECTION_TIMEOUT_MS}ms)");
                 }
 
                 // Rethrows the actual connect failure, such as a refused connection.
-                tcpClient.EndConnect(connectTask);
+                tcpClient.EndConnect(connectResult);
                 networkStream = tcpClient.GetStream();
                 
                 // 응답 대기 타임아웃 설정
